@@ -1,0 +1,8 @@
+namespace Lorvinix.DocumentSharing.Client.Dtos
+{
+    public sealed class FacetTermDto
+    {
+        public string Value { get; set; }
+        public int Count { get; set; }
+    }
+}

@@ -1,0 +1,10 @@
+using System.Collections.Generic;
+
+namespace Lorvinix.DocumentSharing.Client.Dtos
+{
+    public sealed class GetDocumentsRequestDto
+    {
+        public IReadOnlyList<string> DocumentIds { get; set; }
+        public bool? IncludeMetadata { get; set; }
+    }
+}
