@@ -391,7 +391,7 @@ namespace Lorvinix.DocumentSharing.Client
                             break;
                         // This blocks the calling thread for the whole delay. The delay runs after
                         // each accepted poll, never before the first one.
-                        System.Threading.Thread.Sleep(millisecondsToDelay);
+                        Thread.Sleep(millisecondsToDelay);
                     }
                 }
             }
